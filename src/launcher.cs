@@ -31,7 +31,7 @@ internal static class Launcher
         catch { /* logging must never break the launcher */ }
     }
 
-    private static readonly Regex VerRe = new Regex(@"^app-(\d+\.\d+\.\d+(-[0-9A-Za-z.]+)?)$");
+    private static readonly Regex VerRe = new Regex(@"^app-(\d+\.\d+\.\d+(-[0-9A-Za-z.-]+)?)$");
     // Semver-style comparison. The prerelease part may be a dot sequence
     // such as `184.2-next`; it is compared identifier by identifier.
     private static int Cmp(string a, string b)
