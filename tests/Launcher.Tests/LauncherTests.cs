@@ -255,8 +255,7 @@ public class LauncherTests
             var gone = Process.Start("true");
             gone.WaitForExit();
             Assert.Equal(0, root.Launch("--wait-pid " + gone.Id + " x"));
-            Assert.EndsWith(" [x]", root.AppLog(1).Single());
-            Assert.DoesNotContain("[--wait-pid]", root.AppLog(1).Single());
+            Assert.Equal("1.0.0 " + root.State["nonce"] + " [x]", root.AppLog(1).Single());
         }
     }
 }
