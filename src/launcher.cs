@@ -21,9 +21,12 @@ internal static class Launcher
     private static string root;
 
     /// <summary>
-    /// Only arguments containing a space are wrapped in quotes; all others pass unchanged.
+    /// Arguments that are empty or contain a space, tab or quote are wrapped in quotes, with the
+    /// backslashes before a quote or the closing quote doubled and each quote escaped; all others
+    /// pass unchanged.
     /// </summary>
-    private static readonly Func<string, string> QuoteArg = (a) => a.IndexOf(' ') >= 0 ? "\"" + a + "\"" : a;
+    private static readonly Func<string, string> QuoteArg = (a) => a.Length > 0 && a.IndexOfAny(new[] { ' ', '\t', '"' }) < 0 ? a
+        : "\"" + Regex.Replace(Regex.Replace(a, @"(\\*)""", "$1$1\\\""), @"(\\+)$", "$1$1") + "\"";
 
     private static void Log(string m)
     {
@@ -77,9 +80,18 @@ internal static class Launcher
 
     private static Dictionary<string, object> ReadState(JavaScriptSerializer js)
     {
-        // Any read or parse failure, a missing file included, yields an empty state, which reads
-        // like a fresh install.
-        try { return js.Deserialize<Dictionary<string, object>>(File.ReadAllText(Path.Combine(root, "sxs-state.json"))); }
+        // A missing file or a parse failure yields an empty state, which reads like a fresh install.
+        // A file that exists but cannot be read, as while the app swaps in its copy, is retried for
+        // about a second and then yields null: the caller must not save over it.
+        var path = Path.Combine(root, "sxs-state.json");
+        string text = null;
+        for (int i = 0; text == null; i++)
+        {
+            if (!File.Exists(path)) return new Dictionary<string, object>();
+            try { text = File.ReadAllText(path); }
+            catch { if (i == 20) return null; Thread.Sleep(50); }
+        }
+        try { return js.Deserialize<Dictionary<string, object>>(text); }
         catch { return new Dictionary<string, object>(); }
     }
 
@@ -238,6 +250,10 @@ internal static class Launcher
         for (int guard = 0; guard < 100000; guard++)
         {
             var s = ReadState(js);
+            // An unreadable state file is left as it is: this pass runs on an empty state and saves
+            // nothing.
+            bool unreadable = s == null;
+            if (unreadable) s = new Dictionary<string, object>();
             var verified = VerifiedVersions();
             var banned = BannedSet(s);
             Func<string, bool> usable = (v) => v != null && verified.Contains(v) && !banned.Contains(v);
@@ -303,7 +319,7 @@ internal static class Launcher
             // The attempt is counted and saved before the start, so a launch that never reaches
             // the exit check still uses one of MaxAttempts.
             if (isPending) s["attempts"] = attempts + 1;
-            SaveState(js, s);
+            if (!unreadable) SaveState(js, s);
             var dir = Path.Combine(root, "app-" + chosen);
             var psi = new ProcessStartInfo(Path.Combine(dir, ExeName)) { WorkingDirectory = dir, UseShellExecute = false };
             psi.Arguments = string.Join(" ", fwd.Select(QuoteArg).ToArray());
@@ -335,7 +351,7 @@ internal static class Launcher
             s = ReadState(js);
             // State for a different launch (another actor replaced it): stop
             // supervising and hand off, never fight over the marker.
-            if (Str(s, "nonce") != nonce) return 0;
+            if (s == null || Str(s, "nonce") != nonce) return 0;
             // A clean quit marks THIS launch (nonce-scoped): hand off.
             if (Str(s, "cleanExitNonce") == nonce) return 0;
             var stillPending = Str(s, "pending");

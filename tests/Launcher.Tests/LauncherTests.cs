@@ -121,6 +121,27 @@ public class LauncherTests
         }
     }
 
+    // A state file that the user's launcher cannot read is left as it is. Root reads any file, so as root
+    // the launcher runs as nobody.
+    [Fact]
+    public void UnreadableStateIsNotOverwritten()
+    {
+        using (var root = new InstallRoot("1.0.0"))
+        {
+            root.SetState("{'current':'1.0.0','previous':'0.9.0','bad':[{'version':'0.9.0'}]}");
+            var state = Path.Combine(root.Dir, "sxs-state.json");
+            var before = File.ReadAllText(state);
+            Process.Start("chmod", "000 \"" + state + "\"").WaitForExit();
+            Process.Start("chmod", "777 \"" + root.Dir + "\"").WaitForExit();
+            var launcher = "\"" + Path.Combine(root.Dir, "Launcher") + "\"";
+            var p = Environment.UserName == "root" ? Process.Start("setpriv", "--reuid=65534 --regid=65534 --clear-groups " + launcher) : Process.Start(launcher);
+            Assert.True(p.WaitForExit(60000));
+            Assert.Equal(0, p.ExitCode);
+            Assert.StartsWith("1.0.0 ", root.AppLog(1).Single());
+            Assert.Equal(before, File.ReadAllText(state));
+        }
+    }
+
     [Fact]
     public void StartFailureExits4WithoutFallback()
     {
