@@ -133,8 +133,8 @@ public class LauncherTests
             var before = File.ReadAllText(state);
             Process.Start("chmod", "000 \"" + state + "\"").WaitForExit();
             Process.Start("chmod", "777 \"" + root.Dir + "\"").WaitForExit();
-            var launcher = "\"" + Path.Combine(root.Dir, "Launcher") + "\"";
-            var p = Environment.UserName == "root" ? Process.Start("setpriv", "--reuid=65534 --regid=65534 --clear-groups " + launcher) : Process.Start(launcher);
+            var launcher = Path.Combine(root.Dir, "Launcher");
+            var p = Environment.UserName == "root" ? Process.Start("setpriv", "--reuid=65534 --regid=65534 --clear-groups \"" + launcher + "\"") : Process.Start(launcher);
             Assert.True(p.WaitForExit(60000));
             Assert.Equal(0, p.ExitCode);
             Assert.StartsWith("1.0.0 ", root.AppLog(1).Single());
