@@ -55,8 +55,8 @@ internal static class Launcher
             var x = pa[j]; var y = pb[j];
             if (x == y) continue;
             // NUMERIC identifiers compare as numbers, not strings: `90 < 100`.
-            bool na2 = Regex.IsMatch(x, @"^\d+$"), nb2 = Regex.IsMatch(y, @"^\d+$");
-            if (na2 && nb2)
+            bool xNumeric = Regex.IsMatch(x, @"^\d+$"), yNumeric = Regex.IsMatch(y, @"^\d+$");
+            if (xNumeric && yNumeric)
             {
                 // Zero-trimmed length decides first, then ordinal digits, so long digit runs never
                 // need parsing. "90" vs "100" gives 2 < 3. "007" and "7" compare equal.
@@ -64,7 +64,7 @@ internal static class Launcher
                 return cl != 0 ? cl : string.CompareOrdinal(x.TrimStart('0'), y.TrimStart('0'));
             }
             // Numeric on only one side: numeric sorts before alphanumeric.
-            if (na2 != nb2) return na2 ? -1 : 1;
+            if (xNumeric != yNumeric) return xNumeric ? -1 : 1;
             return string.CompareOrdinal(x, y) < 0 ? -1 : 1;
         }
         // All shared identifiers are equal, so the longer list sorts higher: 1.0.0-a < 1.0.0-a.1.
