@@ -326,7 +326,7 @@ internal static class Launcher
             psi.EnvironmentVariables["YF_SXS_ROOT"] = root;
             psi.EnvironmentVariables["YF_SXS_VERSION"] = chosen;
             psi.EnvironmentVariables["YF_SXS_NONCE"] = nonce;
-            System.Diagnostics.Process proc;
+            Process proc;
             try
             {
                 proc = Process.Start(psi);
