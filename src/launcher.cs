@@ -188,7 +188,7 @@ internal static class Launcher
         uint h = 2166136261;
         // FNV-1a over the lowercased path, so different casings of one folder share one mutex
         // name. The uint arithmetic wraps, and the result is always 8 hex digits.
-        foreach (var ch in root.ToLowerInvariant()) { h ^= (uint)ch; h *= 16777619; }
+        foreach (var ch in root.ToLowerInvariant()) { h ^= ch; h *= 16777619; }
         return h.ToString("x8");
     }
 
